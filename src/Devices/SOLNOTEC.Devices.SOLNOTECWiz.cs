@@ -252,13 +252,13 @@ namespace SOLNOTEC.Devices
             // Tries count every call, including the getModelConfig stage, so a light stuck there
             // also uses up its getSystemConfig budget.
             b.abh++;
-            if (!b.abe) send(b, "getModelConfig", new JObject());
-            else if (!b.abf)
+            if (!b.needRequest) send(b, "getModelConfig", new JObject());
+            else if (!b.needUpdate)
             {
                 if (b.abh <= cIdentifyTries) send(b, "getSystemConfig", new JObject());
                 else
                 {
-                    b.abf = true;
+                    b.needUpdate = true;
                     if (linked && b.isLight && !b.abg) addLight(b);
                 }
             }
@@ -367,7 +367,7 @@ namespace SOLNOTEC.Devices
             Boolean x, w;
             IPAddress u;
             if (!IPAddress.TryParse(b.Address, out u)) return;
-            z = b.abk;
+            z = b.rawState;
             // Merges the last sent state into this command so a partial change keeps the other
             // fields already set. Fields the caller supplies win, and extMask and funcMaskList are
             // treated as exclusive, so an inherited one of either group is left out when the
@@ -388,10 +388,10 @@ namespace SOLNOTEC.Devices
             y = build("setPilot", e);
             // The merged object becomes the base for the next merge, and a reply to setPilot
             // clears the pending text, which stops the resend loop.
-            b.abk = e;
+            b.rawState = e;
             b.abj = y;
             b.abl = 0;
-            b.abm = DateTime.UtcNow;
+            b.lastUpdate = DateTime.UtcNow;
             send(y, new IPEndPoint(u, lanPort));
             // One queue entry per send; resend re-enqueues itself until the reply arrives or the
             // limit is reached.
@@ -408,7 +408,7 @@ namespace SOLNOTEC.Devices
                 // Waits out the rest of the resend interval since the last send; with cResendMs
                 // 750 and 300 ms already passed, it sleeps 450 ms. The queue thread blocks
                 // meanwhile, so resends for other lights wait their turn.
-                var y = cResendMs - (Int32)(DateTime.UtcNow - b.abm).TotalMilliseconds;
+                var y = cResendMs - (Int32)(DateTime.UtcNow - b.lastUpdate).TotalMilliseconds;
                 if (y > 0) Thread.Sleep(y);
                 // A newer sendCommand or a setPilot reply has replaced or cleared the pending
                 // text, so this stale entry is dropped rather than resending an outdated state.
@@ -424,7 +424,7 @@ namespace SOLNOTEC.Devices
                 IPAddress z;
                 if (!IPAddress.TryParse(b.Address, out z)) return;
                 b.abl++;
-                b.abm = DateTime.UtcNow;
+                b.lastUpdate = DateTime.UtcNow;
                 send(x, new IPEndPoint(z, lanPort));
                 resends?.TryEnqueue(b);
             }
@@ -484,15 +484,15 @@ namespace SOLNOTEC.Devices
                 // Replies are matched by MAC when it is given, otherwise by the sender's address.
                 var mac = ((y != null ? y.Value<String>("mac") : null) ?? String.Empty).ToLowerInvariant();
                 WizLight w;
-                lock (sync) w = lights.FirstOrDefault(c => c.abd == mac) ?? lights.FirstOrDefault(c => c.Address == ip);
+                lock (sync) w = lights.FirstOrDefault(c => c.ID == mac) ?? lights.FirstOrDefault(c => c.Address == ip);
                 if (w == null) return;
                 var before = w.ToString();
                 switch (z)
                 {
                     case "getModelConfig":
                         if (y == null) return;
-                        w.abp(y);
-                        if (!w.abf) send(w, "getSystemConfig", new JObject());
+                        w.body_level(y);
+                        if (!w.needUpdate) send(w, "getSystemConfig", new JObject());
                         break;
                     case "getSystemConfig":
                         // A light that rejects getSystemConfig is asked for getDevInfo instead.
@@ -502,14 +502,14 @@ namespace SOLNOTEC.Devices
                             return;
                         }
                         if (y == null) return;
-                        w.abq(y);
-                        w.abf = true;
+                        w.body(y);
+                        w.needUpdate = true;
                         break;
                     case "getDevInfo":
-                        if (y != null) w.abq(y);
+                        if (y != null) w.body(y);
                         // getDevInfo ends identification even with an empty result, so identify
                         // does not loop.
-                        w.abf = true;
+                        w.needUpdate = true;
                         break;
                     case "setPilot":
                         if (v) onConsole?.Invoke("SOLNOTECWiz:handleMessage " + w.ID + " rejected command");
@@ -534,7 +534,7 @@ namespace SOLNOTEC.Devices
             WizLight y;
             lock (sync)
             {
-                y = lights.FirstOrDefault(c => c.abd == x);
+                y = lights.FirstOrDefault(c => c.ID == x);
                 if (y == null)
                 {
                     y = new WizLight(this, x, e)
@@ -550,7 +550,7 @@ namespace SOLNOTEC.Devices
             var w = y.ToString();
             y.abi = 0;
             y.isAvailable = true;
-            y.abr(b);
+            y.body_status(b);
             // New lights start identification at once; known ones only report a change.
             if (z) identify(y);
             else changed(y, w);

@@ -53,6 +53,14 @@ namespace SOLNOTEC.Devices
         internal bool needRefresh = false;
         internal DateTime lastUpdate = DateTime.MinValue;
 
+        // Kept by SOLNOTECWiz: reported to the host, identify tries, missed polls, the pending
+        // setPilot text and its resends.
+        internal bool abg = false;
+        internal int abh = 0;
+        internal int abi = 0;
+        internal string abj = null;
+        internal int abl = 0;
+
         public bool isReady { get { return needRequest && needUpdate; } }
 
         public bool isLight { get { return (Kind == WizKind.color || Kind == WizKind.tunable || Kind == WizKind.dimmable); } }
@@ -262,6 +270,8 @@ namespace SOLNOTEC.Devices
                 {
                     setMinDimming(now.Value);
                 }
+
+                needRequest = true;
             }
             catch (Exception e)
             {
@@ -518,6 +528,9 @@ namespace SOLNOTEC.Devices
             // Temperature is clamped to the device range, e.g. 9000 with the default range becomes
             // 6500.
             T = (int)Math.Max(cct.min, Math.Min(cct.max, (double)T));
+
+            Mode = SOLNOTECLightMode.cct;
+
             setScene(0);
 
             I = isOn ? onBright : 0.0;
@@ -579,7 +592,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("wiz send " + ID);
 
-            Owner.wizSyncRequest(this, body);
+            Owner.sendCommand(this, body);
         }
     }
 }
