@@ -59,18 +59,12 @@ namespace Tests
             return wiz.Lights.Single(b => b.ID == x.Mac);
         }
 
-        private static void waitFor(Func<bool> done, int ms = 3000)
-        {
-            for (var i = 0; i < ms / 50 && !done(); i++) Thread.Sleep(50);
-            Assert.True(done());
-        }
-
         private static List<string> setPilots(WizStandInLight x) => x.Received.Where(t => t.Contains("\"setPilot\"")).ToList();
 
         // The params of the light's n-th setPilot, once it has arrived.
         private static JObject setPilot(WizStandInLight x, int n)
         {
-            waitFor(() => setPilots(x).Count >= n);
+            Wait.For(() => setPilots(x).Count >= n);
             return (JObject)JObject.Parse(setPilots(x)[n - 1])["params"];
         }
 
@@ -143,7 +137,7 @@ namespace Tests
             var on = setPilot(c, 6);
             Assert.True((bool)on["state"]);
             Assert.Equal(255, (int)on["b"]);
-            waitFor(() => (int?)c.Pilot["b"] == 255 && (bool)c.Pilot["state"]);
+            Wait.For(() => (int?)c.Pilot["b"] == 255 && (bool)c.Pilot["state"]);
         }
 
         [Fact]
@@ -181,12 +175,12 @@ namespace Tests
             c.Dispose();
 
             wiz.Refresh();
-            waitFor(() => updated.Any(x => x.Contains(" is not ")), 8000);
+            Wait.For(() => updated.Any(x => x.Contains(" is not ")), 8000);
             Assert.False(b.isAvailable);
 
             color();
             wiz.Refresh();
-            waitFor(() => !updated.Last().Contains(" is not "), 8000);
+            Wait.For(() => !updated.Last().Contains(" is not "), 8000);
             Assert.True(b.isAvailable);
         }
 
@@ -199,7 +193,7 @@ namespace Tests
 
             c.Input("state false");
 
-            waitFor(() => updated.Any(x => x.StartsWith(c.Mac) && x.Contains(" is off")));
+            Wait.For(() => updated.Any(x => x.StartsWith(c.Mac) && x.Contains(" is off")));
         }
 
         [Fact]
@@ -210,7 +204,7 @@ namespace Tests
 
             wiz.Command(c.Address, "{\"method\":\"setPilot\",\"params\":{\"sceneId\":4}}");
 
-            waitFor(() => (int)c.Pilot["sceneId"] == 4);
+            Wait.For(() => (int)c.Pilot["sceneId"] == 4);
         }
     }
 }
