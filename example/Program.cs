@@ -2,7 +2,6 @@
 // given as arguments, switches the driver's trace with the debug switch, and runs typed commands.
 // Run it inside stubs/lan (see README.md).
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 using SOLNOTEC.BaseClass;
@@ -135,8 +134,11 @@ namespace Example
                     if (w.Length > 1) modes.setMode(w[1]);
                     Console.WriteLine("mode: " + (modes.Current == string.Empty ? "(none)" : modes.Current));
                     break;
-                default:
+                case "help":
                     Console.WriteLine(cHelp);
+                    break;
+                default:
+                    Console.WriteLine("unknown command: " + w[0] + " (help lists the commands)");
                     break;
             }
         }
