@@ -28,7 +28,6 @@ namespace SOLNOTEC.Support
         private readonly Boolean broadcast;
         private readonly Boolean receive;
         private Socket socket;
-        private Thread receiver;
 
         public SOLNOTECUdp(String remoteAddress, Int32 port, Boolean reuse, Boolean exclusive, Boolean enableBroadcast, Boolean enableReceive)
         {
@@ -62,8 +61,7 @@ namespace SOLNOTEC.Support
             }
             socket = x;
             if (!receive) return;
-            receiver = new Thread(() => receiveLoop(x)) { IsBackground = true, Name = "SOLNOTECUdp:" + localPort };
-            receiver.Start();
+            new Thread(() => receiveLoop(x)) { IsBackground = true, Name = "SOLNOTECUdp:" + localPort }.Start();
         }
 
         public void Stop()

@@ -4,23 +4,15 @@ using SOLNOTEC.SDK.Device;
 
 namespace SOLNOTEC.SDK.Extension
 {
-	// A list of up to number buttons for item, each labelled, drawn with coverType, their joins
-	// numbered from start.
+	// A list of up to number labelled buttons for item. The handler, coverType and join start say
+	// how a panel draws it; this list keeps only its labels.
 	public class CPLLCSDKExtensionUIButtonList
 	{
-		protected readonly ICPLLCOwner handler;
-		protected readonly int coverType;
-		protected readonly int start;
-		protected readonly string item;
 		protected readonly int number;
 		protected readonly List<string> labels = new List<string>();
 
 		public CPLLCSDKExtensionUIButtonList(ICPLLCOwner handler, int coverType, int start, string item, int number)
 		{
-			this.handler = handler;
-			this.coverType = coverType;
-			this.start = start;
-			this.item = item;
 			this.number = number;
 		}
 
