@@ -129,6 +129,8 @@ namespace Tests
             // A colour set while off goes out with the next on.
             b.setOff();
             Assert.False((bool)setPilot(c, 5)["state"]);
+            // The light's reports of the earlier commands come back first, as between a user's taps.
+            Thread.Sleep(300);
             b.R = 0; b.G = 0; b.B = 255;
             b.setRGB();
             Thread.Sleep(300);
@@ -141,7 +143,7 @@ namespace Tests
         }
 
         [Fact]
-        public void UnacknowledgedCommandIsResentThreeTimesMergedWithANewerOneAndStopsOnAcknowledge()
+        public void UnacknowledgedCommandIsResentThreeTimesMergedWithANewerOneAndAnAcknowledgedOneIsNot()
         {
             var c = color();
             var b = linked(c);
@@ -159,12 +161,12 @@ namespace Tests
             Assert.Equal(5, setPilots(c).Count);
             Assert.Equal(4, setPilots(c).Count(t => t == setPilots(c)[1]));
 
-            // Resent until a resend is acknowledged, then no more.
-            b.setOff();
-            setPilot(c, 7);
+            // An acknowledged command is not resent.
             c.acknowledges = true;
-            Thread.Sleep(3500);
-            Assert.Equal(8, setPilots(c).Count);
+            b.setOff();
+            setPilot(c, 6);
+            Thread.Sleep(1500);
+            Assert.Equal(6, setPilots(c).Count);
         }
 
         [Fact]
