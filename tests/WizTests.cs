@@ -61,10 +61,12 @@ namespace Tests
 
         private static List<string> setPilots(WizStandInLight x) => x.Received.Where(t => t.Contains("\"setPilot\"")).ToList();
 
-        // The params of the light's n-th setPilot, once it has arrived.
+        // The params of the light's n-th setPilot, once it has arrived and the light's reply and
+        // report have had time to come back, as between a user's taps.
         private static JObject setPilot(WizStandInLight x, int n)
         {
             Wait.For(() => setPilots(x).Count >= n);
+            Thread.Sleep(300);
             return (JObject)JObject.Parse(setPilots(x)[n - 1])["params"];
         }
 
@@ -129,8 +131,6 @@ namespace Tests
             // A colour set while off goes out with the next on.
             b.setOff();
             Assert.False((bool)setPilot(c, 5)["state"]);
-            // The light's reports of the earlier commands come back first, as between a user's taps.
-            Thread.Sleep(300);
             b.R = 0; b.G = 0; b.B = 255;
             b.setRGB();
             Thread.Sleep(300);
