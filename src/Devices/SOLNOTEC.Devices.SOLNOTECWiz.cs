@@ -294,19 +294,14 @@ namespace SOLNOTEC.Devices
                 if (!IPAddress.TryParse(b, out z)) return String.Empty;
                 var y = z.GetAddressBytes();
                 var w = String.Empty;
-                foreach (var x in NetworkInterface.GetAllNetworkInterfaces())
+                foreach (var v in SOLNOTECUdp.localIPv4())
                 {
-                    if (x.OperationalStatus != OperationalStatus.Up || x.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-                    foreach (var v in x.GetIPProperties().UnicastAddresses)
-                    {
-                        if (v.Address.AddressFamily != AddressFamily.InterNetwork || v.IPv4Mask == null) continue;
-                        var u = v.Address.GetAddressBytes();
-                        var t = v.IPv4Mask.GetAddressBytes();
-                        var same = true;
-                        for (var i = 0; i < 4; i++) same &= (u[i] & t[i]) == (y[i] & t[i]);
-                        if (same) return v.Address.ToString();
-                        if (w == String.Empty) w = v.Address.ToString();
-                    }
+                    var u = v.Address.GetAddressBytes();
+                    var t = v.IPv4Mask.GetAddressBytes();
+                    var same = true;
+                    for (var i = 0; i < 4; i++) same &= (u[i] & t[i]) == (y[i] & t[i]);
+                    if (same) return v.Address.ToString();
+                    if (w == String.Empty) w = v.Address.ToString();
                 }
                 return w;
             }

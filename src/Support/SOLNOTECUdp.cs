@@ -119,22 +119,32 @@ namespace SOLNOTEC.Support
             var result = new List<IPEndPoint>();
             try
             {
-                foreach (var x in NetworkInterface.GetAllNetworkInterfaces())
+                foreach (var v in localIPv4())
                 {
-                    if (x.OperationalStatus != OperationalStatus.Up || x.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-                    foreach (var v in x.GetIPProperties().UnicastAddresses)
-                    {
-                        if (v.Address.AddressFamily != AddressFamily.InterNetwork || v.IPv4Mask == null) continue;
-                        var u = v.Address.GetAddressBytes();
-                        var t = v.IPv4Mask.GetAddressBytes();
-                        for (var i = 0; i < 4; i++) u[i] = (Byte)(u[i] | ~t[i]);
-                        var y = new IPEndPoint(new IPAddress(u), port);
-                        if (!result.Contains(y)) result.Add(y);
-                    }
+                    var u = v.Address.GetAddressBytes();
+                    var t = v.IPv4Mask.GetAddressBytes();
+                    for (var i = 0; i < 4; i++) u[i] = (Byte)(u[i] | ~t[i]);
+                    var y = new IPEndPoint(new IPAddress(u), port);
+                    if (!result.Contains(y)) result.Add(y);
                 }
             }
             catch (Exception ex) { onException?.Invoke("SOLNOTECUdp:broadcastTargets", ex); }
             return result;
+        }
+
+        /// <summary>
+        /// Every IPv4 address, with its mask, of the up, non-loopback interfaces.
+        /// </summary>
+        public static IEnumerable<UnicastIPAddressInformation> localIPv4()
+        {
+            foreach (var x in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (x.OperationalStatus != OperationalStatus.Up || x.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+                foreach (var v in x.GetIPProperties().UnicastAddresses)
+                {
+                    if (v.Address.AddressFamily == AddressFamily.InterNetwork && v.IPv4Mask != null) yield return v;
+                }
+            }
         }
     }
 }
