@@ -217,7 +217,7 @@ namespace SOLNOTEC.Devices
                 // Each ready light counts one missed poll up front; any getPilot reply or push
                 // through createLight resets it to zero. With missedPolls 1, a light silent for
                 // one full poll is marked unavailable.
-                foreach (var b in Lights.Where(c => c.isReady)) b.abi++;
+                foreach (var b in Lights.Where(c => c.isReady)) b.silentPolls++;
                 discover();
                 foreach (var b in Lights)
                 {
@@ -235,9 +235,9 @@ namespace SOLNOTEC.Devices
                 Thread.Sleep(cRetryMs);
                 foreach (var b in x)
                 {
-                    if (b.abi >= missedPolls && b.isAvailable)
+                    if (b.silentPolls >= missedPolls && b.isAvailable)
                     {
-                        onConsole?.Invoke("SOLNOTECWiz:poll marking unavailable " + b.ID + " silent=" + b.abi);
+                        onConsole?.Invoke("SOLNOTECWiz:poll marking unavailable " + b.ID + " silent=" + b.silentPolls);
                         b.isAvailable = false;
                         updateLight(b);
                     }
@@ -248,18 +248,18 @@ namespace SOLNOTEC.Devices
 
         private void identify(WizLight b)
         {
-            onConsole?.Invoke("SOLNOTECWiz:identify " + b.ID + " tries=" + b.abh);
+            onConsole?.Invoke("SOLNOTECWiz:identify " + b.ID + " tries=" + b.identifyTries);
             // Tries count every call, including the getModelConfig stage, so a light stuck there
             // also uses up its getSystemConfig budget.
-            b.abh++;
+            b.identifyTries++;
             if (!b.needRequest) send(b, "getModelConfig", new JObject());
             else if (!b.needUpdate)
             {
-                if (b.abh <= cIdentifyTries) send(b, "getSystemConfig", new JObject());
+                if (b.identifyTries <= cIdentifyTries) send(b, "getSystemConfig", new JObject());
                 else
                 {
                     b.needUpdate = true;
-                    if (linked && b.isLight && !b.abg) addLight(b);
+                    if (linked && b.isLight && !b.reported) addLight(b);
                 }
             }
             register(b);
@@ -312,7 +312,7 @@ namespace SOLNOTEC.Devices
         internal void addLight(WizLight b)
         {
             onConsole?.Invoke("SOLNOTECWiz:addLight " + b);
-            b.abg = true;
+            b.reported = true;
             onAdd?.Invoke(b);
         }
 
@@ -367,7 +367,7 @@ namespace SOLNOTEC.Devices
             // fields already set. Fields the caller supplies win, and extMask and funcMaskList are
             // treated as exclusive, so an inherited one of either group is left out when the
             // command carries the other.
-            if (b.abj != null && z != null)
+            if (b.pendingPilot != null && z != null)
             {
                 x = e["extMask"] != null;
                 w = e["funcMaskList"] != null;
@@ -384,8 +384,8 @@ namespace SOLNOTEC.Devices
             // The merged object becomes the base for the next merge, and a reply to setPilot
             // clears the pending text, which stops the resend loop.
             b.rawState = e;
-            b.abj = y;
-            b.abl = 0;
+            b.pendingPilot = y;
+            b.resendCount = 0;
             b.lastUpdate = DateTime.UtcNow;
             send(y, new IPEndPoint(u, lanPort));
             // One queue entry per send; resend re-enqueues itself until the reply arrives or the
@@ -398,7 +398,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("SOLNOTECWiz:resend " + b.ID);
             try
             {
-                var x = b.abj;
+                var x = b.pendingPilot;
                 if (x == null) return;
                 // Waits out the rest of the resend interval since the last send; with cResendMs
                 // 750 and 300 ms already passed, it sleeps 450 ms. The queue thread blocks
@@ -407,18 +407,18 @@ namespace SOLNOTEC.Devices
                 if (y > 0) Thread.Sleep(y);
                 // A newer sendCommand or a setPilot reply has replaced or cleared the pending
                 // text, so this stale entry is dropped rather than resending an outdated state.
-                if (b.abj != x) return;
+                if (b.pendingPilot != x) return;
                 // The first send plus cResends retries gives at most four transmissions of one
                 // command before it is given up.
-                if (b.abl >= cResends)
+                if (b.resendCount >= cResends)
                 {
                     onConsole?.Invoke("SOLNOTECWiz:resend " + b.ID + " no ack after resends; flushing pending command");
-                    b.abj = null;
+                    b.pendingPilot = null;
                     return;
                 }
                 IPAddress z;
                 if (!IPAddress.TryParse(b.Address, out z)) return;
-                b.abl++;
+                b.resendCount++;
                 b.lastUpdate = DateTime.UtcNow;
                 send(x, new IPEndPoint(z, lanPort));
                 resends?.TryEnqueue(b);
@@ -508,7 +508,7 @@ namespace SOLNOTEC.Devices
                         break;
                     case "setPilot":
                         if (v) onConsole?.Invoke("SOLNOTECWiz:handleMessage " + w.ID + " rejected command");
-                        w.abj = null;
+                        w.pendingPilot = null;
                         return;
                     default:
                         return;
@@ -543,7 +543,7 @@ namespace SOLNOTEC.Devices
                 else y.Address = e;
             }
             var w = y.ToString();
-            y.abi = 0;
+            y.silentPolls = 0;
             y.isAvailable = true;
             y.body_status(b);
             // New lights start identification at once; known ones only report a change.
@@ -557,7 +557,7 @@ namespace SOLNOTEC.Devices
             // Nothing is reported before Link finishes its first batch, or for lights that are not
             // ready or not lights.
             if (!linked || !b.isReady || !b.isLight) return;
-            if (!b.abg) addLight(b);
+            if (!b.reported) addLight(b);
             else if (b.ToString() != e) updateLight(b);
         }
 

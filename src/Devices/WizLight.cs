@@ -55,11 +55,11 @@ namespace SOLNOTEC.Devices
 
         // Kept by SOLNOTECWiz: reported to the host, identify tries, missed polls, the pending
         // setPilot text and its resends.
-        internal bool abg = false;
-        internal int abh = 0;
-        internal int abi = 0;
-        internal string abj = null;
-        internal int abl = 0;
+        internal bool reported = false;
+        internal int identifyTries = 0;
+        internal int silentPolls = 0;
+        internal string pendingPilot = null;
+        internal int resendCount = 0;
 
         public bool isReady { get { return needRequest && needUpdate; } }
 
