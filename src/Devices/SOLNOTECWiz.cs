@@ -252,13 +252,13 @@ namespace SOLNOTEC.Devices
             // Tries count every call, including the getModelConfig stage, so a light stuck there
             // also uses up its getSystemConfig budget.
             b.identifyTries++;
-            if (!b.needRequest) send(b, "getModelConfig", new JObject());
-            else if (!b.needUpdate)
+            if (!b.modelConfigDone) send(b, "getModelConfig", new JObject());
+            else if (!b.systemConfigDone)
             {
                 if (b.identifyTries <= cIdentifyTries) send(b, "getSystemConfig", new JObject());
                 else
                 {
-                    b.needUpdate = true;
+                    b.systemConfigDone = true;
                     if (linked && b.isLight && !b.reported) addLight(b);
                 }
             }
@@ -486,8 +486,8 @@ namespace SOLNOTEC.Devices
                 {
                     case "getModelConfig":
                         if (y == null) return;
-                        w.body_level(y);
-                        if (!w.needUpdate) send(w, "getSystemConfig", new JObject());
+                        w.readModelConfig(y);
+                        if (!w.systemConfigDone) send(w, "getSystemConfig", new JObject());
                         break;
                     case "getSystemConfig":
                         // A light that rejects getSystemConfig is asked for getDevInfo instead.
@@ -497,14 +497,14 @@ namespace SOLNOTEC.Devices
                             return;
                         }
                         if (y == null) return;
-                        w.body(y);
-                        w.needUpdate = true;
+                        w.readSystemConfig(y);
+                        w.systemConfigDone = true;
                         break;
                     case "getDevInfo":
-                        if (y != null) w.body(y);
+                        if (y != null) w.readSystemConfig(y);
                         // getDevInfo ends identification even with an empty result, so identify
                         // does not loop.
-                        w.needUpdate = true;
+                        w.systemConfigDone = true;
                         break;
                     case "setPilot":
                         if (v) onConsole?.Invoke("SOLNOTECWiz:handleMessage " + w.ID + " rejected command");
@@ -545,7 +545,7 @@ namespace SOLNOTEC.Devices
             var w = y.ToString();
             y.silentPolls = 0;
             y.isAvailable = true;
-            y.body_status(b);
+            y.readPilot(b);
             // New lights start identification at once; known ones only report a change.
             if (z) identify(y);
             else changed(y, w);

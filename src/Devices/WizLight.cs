@@ -47,9 +47,9 @@ namespace SOLNOTEC.Devices
         public int Scene { get { return nScene; } }
         private void setScene(int value) { nScene = value; }
 
-        internal bool needRequest = false;
+        internal bool modelConfigDone = false;
 
-        internal bool needUpdate = false;
+        internal bool systemConfigDone = false;
         internal bool needRefresh = false;
         internal DateTime lastUpdate = DateTime.MinValue;
 
@@ -61,7 +61,7 @@ namespace SOLNOTEC.Devices
         internal string pendingPilot = null;
         internal int resendCount = 0;
 
-        public bool isReady { get { return needRequest && needUpdate; } }
+        public bool isReady { get { return modelConfigDone && systemConfigDone; } }
 
         public bool isLight { get { return (Kind == WizKind.color || Kind == WizKind.tunable || Kind == WizKind.dimmable); } }
         //
@@ -91,7 +91,7 @@ namespace SOLNOTEC.Devices
             // The MAC is the upper-cased device ID, so both stay in step; the display name uses
             // only its last four hex digits.
             MAC = id.ToUpperInvariant();
-            // A provisional name; body() replaces it once the module name reveals the kind.
+            // A provisional name; readSystemConfig replaces it once the module name reveals the kind.
             Name = "WiZ-" + macShort(id);
             Address = address;
 
@@ -105,7 +105,7 @@ namespace SOLNOTEC.Devices
 
             isDimmable = true;
 
-            // Default colour-temperature span, matching kelvinMin and kelvinMax; body_level may
+            // Default colour-temperature span, matching kelvinMin and kelvinMax; readModelConfig may
             // narrow or widen it from the device report.
             cct = new SOLNOTECRange { min = 2700, max = 6500 };
 
@@ -155,7 +155,7 @@ namespace SOLNOTEC.Devices
         //
         // registration messages
 
-        internal void body(JObject body)
+        internal void readSystemConfig(JObject body)
         {
             onConsole?.Invoke("wiz consstr[w] " + ID);
             try
@@ -202,14 +202,14 @@ namespace SOLNOTEC.Devices
 
                 Name = "WiZ " + KindName() + " " + macShort(ID);
 
-                // Non-CCT devices need no temperature range, so they are marked for request
+                // Non-CCT devices need no temperature range, so their model config counts as done
                 // straight away; CCT devices wait until it is known.
                 if (!isCCT)
                 {
-                    needRequest = true;
+                    modelConfigDone = true;
                 }
 
-                needUpdate = true;
+                systemConfigDone = true;
             }
             catch (Exception e)
             {
@@ -237,7 +237,7 @@ namespace SOLNOTEC.Devices
         // update the light properties
         //
 
-        internal void body_level(JObject body)
+        internal void readModelConfig(JObject body)
         {
             onConsole?.Invoke("wiz dim[w] " + ID);
             try
@@ -271,7 +271,7 @@ namespace SOLNOTEC.Devices
                     setMinDimming(now.Value);
                 }
 
-                needRequest = true;
+                modelConfigDone = true;
             }
             catch (Exception e)
             {
@@ -279,7 +279,7 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        internal void body_status(JObject body)
+        internal void readPilot(JObject body)
         {
             onConsole?.Invoke("wiz[w] " + ID);
             try
