@@ -103,32 +103,32 @@ namespace SOLNOTEC.Devices
                 onBegin?.Invoke();
                 // Trimmed, non-empty and de-duplicated before validation; invalid entries are
                 // reported and dropped.
-                var z = (addresses ?? new String[0]).Select(b => b.Trim()).Where(b => b != String.Empty).Distinct().ToList();
-                foreach (var b in z.Where(b => !isValidAddress(b)))
+                var trimmed = (addresses ?? new String[0]).Select(a => a.Trim()).Where(a => a != String.Empty).Distinct().ToList();
+                foreach (var address in trimmed.Where(a => !isValidAddress(a)))
                 {
-                    onConsole?.Invoke("SOLNOTECWiz:Link discarding invalid management IP <" + b + ">");
+                    onConsole?.Invoke("SOLNOTECWiz:Link discarding invalid management IP <" + address + ">");
                     onInvalidIP?.Invoke();
                 }
-                lock (sync) managementAddresses = z.Where(isValidAddress).ToList();
+                lock (sync) managementAddresses = trimmed.Where(isValidAddress).ToList();
                 if (!start()) return;
                 discover();
                 // Broadcasts twice, a second apart, since UDP datagrams may be lost; the remaining
                 // discovery time, at least one second, is then waited out.
                 Thread.Sleep(1000);
                 discover();
-                Thread.Sleep((Math.Max(1, discoverySeconds - 1)) * 1000);
-                foreach (var b in Lights.Where(b => !b.isReady)) identify(b);
+                Thread.Sleep(Math.Max(1, discoverySeconds - 1) * 1000);
+                foreach (var light in Lights.Where(l => !l.isReady)) identify(light);
                 Thread.Sleep(1000);
-                List<WizLight> x;
+                List<WizLight> batch;
                 lock (sync)
                 {
                     // Lights are reported as a batch only on the first Link; later lights are
                     // added through changed or identify once linked is true.
-                    x = linked ? new List<WizLight>() : lights.Where(b => b.isLight).ToList();
+                    batch = linked ? new List<WizLight>() : lights.Where(l => l.isLight).ToList();
                     linked = true;
                 }
-                foreach (var b in x) addLight(b);
-                if (Lights.Count(b => b.isReady) == 0) onError?.Invoke("SOLNOTECWiz:Link found no Wiz devices");
+                foreach (var light in batch) addLight(light);
+                if (Lights.Count(l => l.isReady) == 0) onError?.Invoke("SOLNOTECWiz:Link found no Wiz devices");
                 // The polling interval never falls below 30 seconds, because one poll itself takes
                 // about four seconds of sleeps.
                 polling.Start(Math.Max(30, pollingSeconds));
@@ -181,21 +181,21 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("SOLNOTECWiz:shutdown");
             // Fields are cleared before stopping so that concurrent senders see null and skip
             // rather than using a disposed socket.
-            var x = udp;
+            var oldUdp = udp;
             udp = null;
-            if (x != null)
+            if (oldUdp != null)
             {
-                x.onDataString = null;
-                x.Stop();
-                x.Dispose();
+                oldUdp.onDataString = null;
+                oldUdp.Stop();
+                oldUdp.Dispose();
             }
-            var w = pushListener;
+            var oldListener = pushListener;
             pushListener = null;
-            if (w != null)
+            if (oldListener != null)
             {
-                w.onDataString = null;
-                w.Stop();
-                w.Dispose();
+                oldListener.onDataString = null;
+                oldListener.Stop();
+                oldListener.Dispose();
             }
             messages?.Dispose();
             messages = null;
@@ -217,211 +217,211 @@ namespace SOLNOTEC.Devices
                 // Each ready light counts one missed poll up front; any getPilot reply or push
                 // through createLight resets it to zero. With missedPolls 1, a light silent for
                 // one full poll is marked unavailable.
-                foreach (var b in Lights.Where(c => c.isReady)) b.silentPolls++;
+                foreach (var light in Lights.Where(l => l.isReady)) light.silentPolls++;
                 discover();
-                foreach (var b in Lights)
+                foreach (var light in Lights)
                 {
-                    if (!b.isReady) identify(b);
-                    else if (b.isLight) register(b);
+                    if (!light.isReady) identify(light);
+                    else if (light.isLight) register(light);
                 }
                 // Gives replies to discovery and identify time to arrive before the direct
                 // getPilot round.
                 Thread.Sleep(cRetryMs);
-                var x = Lights.Where(b => b.isReady).ToList();
-                foreach (var b in x) send(b, "getPilot", new JObject());
-                if (x.Count == 0) return;
+                var ready = Lights.Where(l => l.isReady).ToList();
+                foreach (var light in ready) send(light, "getPilot", new JObject());
+                if (ready.Count == 0) return;
                 // A second wait lets the getPilot replies reset the counters before they are
                 // checked.
                 Thread.Sleep(cRetryMs);
-                foreach (var b in x)
+                foreach (var light in ready)
                 {
-                    if (b.silentPolls >= missedPolls && b.isAvailable)
+                    if (light.silentPolls >= missedPolls && light.isAvailable)
                     {
-                        onConsole?.Invoke("SOLNOTECWiz:poll marking unavailable " + b.ID + " silent=" + b.silentPolls);
-                        b.isAvailable = false;
-                        updateLight(b);
+                        onConsole?.Invoke("SOLNOTECWiz:poll marking unavailable " + light.ID + " silent=" + light.silentPolls);
+                        light.isAvailable = false;
+                        updateLight(light);
                     }
                 }
             }
             catch (Exception ex) { onException?.Invoke("SOLNOTECWiz:poll", ex); }
         }
 
-        private void identify(WizLight b)
+        private void identify(WizLight light)
         {
-            onConsole?.Invoke("SOLNOTECWiz:identify " + b.ID + " tries=" + b.identifyTries);
+            onConsole?.Invoke("SOLNOTECWiz:identify " + light.ID + " tries=" + light.identifyTries);
             // Tries count every call, including the getModelConfig stage, so a light stuck there
             // also uses up its getSystemConfig budget.
-            b.identifyTries++;
-            if (!b.modelConfigDone) send(b, "getModelConfig", new JObject());
-            else if (!b.systemConfigDone)
+            light.identifyTries++;
+            if (!light.modelConfigDone) send(light, "getModelConfig", new JObject());
+            else if (!light.systemConfigDone)
             {
-                if (b.identifyTries <= cIdentifyTries) send(b, "getSystemConfig", new JObject());
+                if (light.identifyTries <= cIdentifyTries) send(light, "getSystemConfig", new JObject());
                 else
                 {
-                    b.systemConfigDone = true;
-                    if (linked && b.isLight && !b.reported) addLight(b);
+                    light.systemConfigDone = true;
+                    if (linked && light.isLight && !light.reported) addLight(light);
                 }
             }
-            register(b);
+            register(light);
         }
 
-        private void register(WizLight b)
+        private void register(WizLight light)
         {
-            onConsole?.Invoke("SOLNOTECWiz:register " + b.ID);
+            onConsole?.Invoke("SOLNOTECWiz:register " + light.ID);
             // Registration asks the light to push state to this host, so it is pointless without
             // the push listener.
             if (!isPushing) return;
-            var x = localAddress(b.Address);
-            if (x == String.Empty) return;
+            var phoneIp = localAddress(light.Address);
+            if (phoneIp == String.Empty) return;
             send(
-                b,
+                light,
                 "registration",
                 new JObject
                 {
-                    { "phoneIp", x },
+                    { "phoneIp", phoneIp },
                     { "register", true },
                     { "phoneMac", phoneMac }
                 }
             );
         }
 
-        private String localAddress(String b)
+        private String localAddress(String address)
         {
-            onConsole?.Invoke("SOLNOTECWiz:localAddress " + b);
+            onConsole?.Invoke("SOLNOTECWiz:localAddress " + address);
             try
             {
-                IPAddress z;
-                if (!IPAddress.TryParse(b, out z)) return String.Empty;
-                var y = z.GetAddressBytes();
-                var w = String.Empty;
-                foreach (var v in SOLNOTECUdp.localIPv4())
+                IPAddress ip;
+                if (!IPAddress.TryParse(address, out ip)) return String.Empty;
+                var target = ip.GetAddressBytes();
+                var first = String.Empty;
+                foreach (var local in SOLNOTECUdp.localIPv4())
                 {
-                    var u = v.Address.GetAddressBytes();
-                    var t = v.IPv4Mask.GetAddressBytes();
+                    var bytes = local.Address.GetAddressBytes();
+                    var mask = local.IPv4Mask.GetAddressBytes();
                     var same = true;
-                    for (var i = 0; i < 4; i++) same &= (u[i] & t[i]) == (y[i] & t[i]);
-                    if (same) return v.Address.ToString();
-                    if (w == String.Empty) w = v.Address.ToString();
+                    for (var i = 0; i < 4; i++) same &= (bytes[i] & mask[i]) == (target[i] & mask[i]);
+                    if (same) return local.Address.ToString();
+                    if (first == String.Empty) first = local.Address.ToString();
                 }
-                return w;
+                return first;
             }
             catch (Exception ex) { onException?.Invoke("SOLNOTECWiz:localAddress", ex); }
             return String.Empty;
         }
 
-        internal void addLight(WizLight b)
+        internal void addLight(WizLight light)
         {
-            onConsole?.Invoke("SOLNOTECWiz:addLight " + b);
-            b.reported = true;
-            onAdd?.Invoke(b);
+            onConsole?.Invoke("SOLNOTECWiz:addLight " + light);
+            light.reported = true;
+            onAdd?.Invoke(light);
         }
 
-        internal void updateLight(WizLight b)
+        internal void updateLight(WizLight light)
         {
-            onConsole?.Invoke("SOLNOTECWiz:updateLight " + b);
-            onUpdate?.Invoke(b);
+            onConsole?.Invoke("SOLNOTECWiz:updateLight " + light);
+            onUpdate?.Invoke(light);
         }
 
-        private static Boolean isValidAddress(String b)
+        private static Boolean isValidAddress(String address)
         {
-            IPAddress x;
-            return IPAddress.TryParse(b, out x);
+            IPAddress ip;
+            return IPAddress.TryParse(address, out ip);
         }
 
-        private static String build(String b, JObject x)
+        private static String build(String method, JObject parameters)
         {
-            return new JObject { { "method", b }, { "params", x } }.ToString(Formatting.None);
+            return new JObject { { "method", method }, { "params", parameters } }.ToString(Formatting.None);
         }
 
         private void discover()
         {
             onConsole?.Invoke("SOLNOTECWiz:discover");
-            var x = build("getPilot", new JObject());
-            List<String> z;
-            lock (sync) z = managementAddresses.ToList();
-            foreach (var y in SOLNOTECUdp.broadcastTargets(lanPort, onConsole, onException)) send(x, y);
-            foreach (var b in z) send(x, new IPEndPoint(IPAddress.Parse(b), lanPort));
+            var text = build("getPilot", new JObject());
+            List<String> addresses;
+            lock (sync) addresses = managementAddresses.ToList();
+            foreach (var target in SOLNOTECUdp.broadcastTargets(lanPort, onConsole, onException)) send(text, target);
+            foreach (var address in addresses) send(text, new IPEndPoint(IPAddress.Parse(address), lanPort));
         }
 
-        internal void send(WizLight b, String x, JObject e)
+        internal void send(WizLight light, String method, JObject parameters)
         {
-            IPAddress z;
-            if (!IPAddress.TryParse(b.Address, out z))
+            IPAddress ip;
+            if (!IPAddress.TryParse(light.Address, out ip))
             {
-                onConsole?.Invoke("SOLNOTECWiz:send skipping " + b.ID + " with invalid last address");
+                onConsole?.Invoke("SOLNOTECWiz:send skipping " + light.ID + " with invalid last address");
                 return;
             }
-            send(build(x, e), new IPEndPoint(z, lanPort));
+            send(build(method, parameters), new IPEndPoint(ip, lanPort));
         }
 
-        internal void sendCommand(WizLight b, JObject e)
+        internal void sendCommand(WizLight light, JObject command)
         {
-            onConsole?.Invoke("SOLNOTECWiz:sendCommand " + b.ID);
-            JObject z;
-            String y;
-            Boolean x, w;
-            IPAddress u;
-            if (!IPAddress.TryParse(b.Address, out u)) return;
-            z = b.rawState;
+            onConsole?.Invoke("SOLNOTECWiz:sendCommand " + light.ID);
+            JObject last;
+            String text;
+            Boolean hasExtMask, hasFuncMask;
+            IPAddress ip;
+            if (!IPAddress.TryParse(light.Address, out ip)) return;
+            last = light.rawState;
             // Merges the last sent state into this command so a partial change keeps the other
             // fields already set. Fields the caller supplies win, and extMask and funcMaskList are
             // treated as exclusive, so an inherited one of either group is left out when the
             // command carries the other.
-            if (b.pendingPilot != null && z != null)
+            if (light.pendingPilot != null && last != null)
             {
-                x = e["extMask"] != null;
-                w = e["funcMaskList"] != null;
-                foreach (JProperty v in z.Properties())
+                hasExtMask = command["extMask"] != null;
+                hasFuncMask = command["funcMaskList"] != null;
+                foreach (JProperty property in last.Properties())
                 {
-                    if (e[v.Name] != null) continue;
-                    if (x && v.Name == "funcMaskList") continue;
-                    if (w && (v.Name == "extMask" || v.Name == "suspInfo" ||
-                        v.Name == "suspNum" || v.Name == "reason" || v.Name == "priorityList")) continue;
-                    e[v.Name] = v.Value;
+                    if (command[property.Name] != null) continue;
+                    if (hasExtMask && property.Name == "funcMaskList") continue;
+                    if (hasFuncMask && (property.Name == "extMask" || property.Name == "suspInfo" ||
+                        property.Name == "suspNum" || property.Name == "reason" || property.Name == "priorityList")) continue;
+                    command[property.Name] = property.Value;
                 }
             }
-            y = build("setPilot", e);
+            text = build("setPilot", command);
             // The merged object becomes the base for the next merge, and a reply to setPilot
             // clears the pending text, which stops the resend loop.
-            b.rawState = e;
-            b.pendingPilot = y;
-            b.resendCount = 0;
-            b.lastUpdate = DateTime.UtcNow;
-            send(y, new IPEndPoint(u, lanPort));
+            light.rawState = command;
+            light.pendingPilot = text;
+            light.resendCount = 0;
+            light.lastUpdate = DateTime.UtcNow;
+            send(text, new IPEndPoint(ip, lanPort));
             // One queue entry per send; resend re-enqueues itself until the reply arrives or the
             // limit is reached.
-            resends?.TryEnqueue(b);
+            resends?.TryEnqueue(light);
         }
 
-        private void resend(WizLight b)
+        private void resend(WizLight light)
         {
-            onConsole?.Invoke("SOLNOTECWiz:resend " + b.ID);
+            onConsole?.Invoke("SOLNOTECWiz:resend " + light.ID);
             try
             {
-                var x = b.pendingPilot;
-                if (x == null) return;
+                var text = light.pendingPilot;
+                if (text == null) return;
                 // Waits out the rest of the resend interval since the last send; with cResendMs
                 // 750 and 300 ms already passed, it sleeps 450 ms. The queue thread blocks
                 // meanwhile, so resends for other lights wait their turn.
-                var y = cResendMs - (Int32)(DateTime.UtcNow - b.lastUpdate).TotalMilliseconds;
-                if (y > 0) Thread.Sleep(y);
+                var wait = cResendMs - (Int32)(DateTime.UtcNow - light.lastUpdate).TotalMilliseconds;
+                if (wait > 0) Thread.Sleep(wait);
                 // A newer sendCommand or a setPilot reply has replaced or cleared the pending
                 // text, so this stale entry is dropped rather than resending an outdated state.
-                if (b.pendingPilot != x) return;
+                if (light.pendingPilot != text) return;
                 // The first send plus cResends retries gives at most four transmissions of one
                 // command before it is given up.
-                if (b.resendCount >= cResends)
+                if (light.resendCount >= cResends)
                 {
-                    onConsole?.Invoke("SOLNOTECWiz:resend " + b.ID + " no ack after resends; flushing pending command");
-                    b.pendingPilot = null;
+                    onConsole?.Invoke("SOLNOTECWiz:resend " + light.ID + " no ack after resends; flushing pending command");
+                    light.pendingPilot = null;
                     return;
                 }
-                IPAddress z;
-                if (!IPAddress.TryParse(b.Address, out z)) return;
-                b.resendCount++;
-                b.lastUpdate = DateTime.UtcNow;
-                send(x, new IPEndPoint(z, lanPort));
-                resends?.TryEnqueue(b);
+                IPAddress ip;
+                if (!IPAddress.TryParse(light.Address, out ip)) return;
+                light.resendCount++;
+                light.lastUpdate = DateTime.UtcNow;
+                send(text, new IPEndPoint(ip, lanPort));
+                resends?.TryEnqueue(light);
             }
             catch (Exception ex) { onException?.Invoke("SOLNOTECWiz:resend failed", ex); }
         }
@@ -429,150 +429,150 @@ namespace SOLNOTEC.Devices
         public void Command(String address, String json)
         {
             onConsole?.Invoke("SOLNOTECWiz:Command to " + address + " " + json);
-            IPAddress x;
-            if (!IPAddress.TryParse(address, out x)) return;
-            send(json, new IPEndPoint(x, lanPort));
+            IPAddress ip;
+            if (!IPAddress.TryParse(address, out ip)) return;
+            send(json, new IPEndPoint(ip, lanPort));
         }
 
-        private void send(String b, IPEndPoint x)
+        private void send(String text, IPEndPoint to)
         {
-            onConsole?.Invoke("SOLNOTECWiz:send to " + x + " <" + b + ">");
+            onConsole?.Invoke("SOLNOTECWiz:send to " + to + " <" + text + ">");
             try
             {
-                var y = udp;
-                if (y == null) return;
-                y.Send(b, x);
+                var socket = udp;
+                if (socket == null) return;
+                socket.Send(text, to);
             }
-            catch (Exception ex) { onException?.Invoke("SOLNOTECWiz:send " + x, ex); }
+            catch (Exception ex) { onException?.Invoke("SOLNOTECWiz:send " + to, ex); }
         }
 
-        private void handleMessage(WizMessage b)
+        private void handleMessage(WizMessage message)
         {
-            onConsole?.Invoke("SOLNOTECWiz:handleMessage from=" + (b.isPush ? "async:" : String.Empty) + b.From + " <" + b.Text + ">");
+            onConsole?.Invoke("SOLNOTECWiz:handleMessage from=" + (message.isPush ? "async:" : String.Empty) + message.From + " <" + message.Text + ">");
             try
             {
                 // Only JSON objects are parsed; other datagrams are ignored.
-                if (string.IsNullOrEmpty(b.Text) || b.Text[0] != '{') return;
-                var x = JObject.Parse(b.Text);
-                var z = x.Value<String>("method") ?? String.Empty;
-                var y = x["result"] as JObject;
-                var e = x["params"] as JObject;
-                var v = x["error"] != null;
-                var ip = b.From?.Address.ToString() ?? String.Empty;
-                if (z == "getPilot")
+                if (string.IsNullOrEmpty(message.Text) || message.Text[0] != '{') return;
+                var json = JObject.Parse(message.Text);
+                var method = json.Value<String>("method") ?? String.Empty;
+                var result = json["result"] as JObject;
+                var parameters = json["params"] as JObject;
+                var isError = json["error"] != null;
+                var ip = message.From?.Address.ToString() ?? String.Empty;
+                if (method == "getPilot")
                 {
-                    if (y != null) createLight(y, ip);
+                    if (result != null) createLight(result, ip);
                     return;
                 }
-                if (z == "syncPilot")
+                if (method == "syncPilot")
                 {
-                    if (e != null) createLight(e, ip);
+                    if (parameters != null) createLight(parameters, ip);
                     return;
                 }
-                if (z == "mqttConfig")
+                if (method == "mqttConfig")
                 {
                     // An mqttConfig message prompts an immediate getPilot to refresh the light's
                     // state.
-                    send(build("getPilot", new JObject()), new IPEndPoint(b.From.Address, lanPort));
+                    send(build("getPilot", new JObject()), new IPEndPoint(message.From.Address, lanPort));
                     return;
                 }
                 // Replies are matched by MAC when it is given, otherwise by the sender's address.
-                var mac = ((y != null ? y.Value<String>("mac") : null) ?? String.Empty).ToLowerInvariant();
-                WizLight w;
-                lock (sync) w = lights.FirstOrDefault(c => c.ID == mac) ?? lights.FirstOrDefault(c => c.Address == ip);
-                if (w == null) return;
-                var before = w.ToString();
-                switch (z)
+                var mac = ((result != null ? result.Value<String>("mac") : null) ?? String.Empty).ToLowerInvariant();
+                WizLight light;
+                lock (sync) light = lights.FirstOrDefault(l => l.ID == mac) ?? lights.FirstOrDefault(l => l.Address == ip);
+                if (light == null) return;
+                var before = light.ToString();
+                switch (method)
                 {
                     case "getModelConfig":
-                        if (y == null) return;
-                        w.readModelConfig(y);
-                        if (!w.systemConfigDone) send(w, "getSystemConfig", new JObject());
+                        if (result == null) return;
+                        light.readModelConfig(result);
+                        if (!light.systemConfigDone) send(light, "getSystemConfig", new JObject());
                         break;
                     case "getSystemConfig":
                         // A light that rejects getSystemConfig is asked for getDevInfo instead.
-                        if (v)
+                        if (isError)
                         {
-                            send(w, "getDevInfo", new JObject());
+                            send(light, "getDevInfo", new JObject());
                             return;
                         }
-                        if (y == null) return;
-                        w.readSystemConfig(y);
-                        w.systemConfigDone = true;
+                        if (result == null) return;
+                        light.readSystemConfig(result);
+                        light.systemConfigDone = true;
                         break;
                     case "getDevInfo":
-                        if (y != null) w.readSystemConfig(y);
+                        if (result != null) light.readSystemConfig(result);
                         // getDevInfo ends identification even with an empty result, so identify
                         // does not loop.
-                        w.systemConfigDone = true;
+                        light.systemConfigDone = true;
                         break;
                     case "setPilot":
-                        if (v) onConsole?.Invoke("SOLNOTECWiz:handleMessage " + w.ID + " rejected command");
-                        w.pendingPilot = null;
+                        if (isError) onConsole?.Invoke("SOLNOTECWiz:handleMessage " + light.ID + " rejected command");
+                        light.pendingPilot = null;
                         return;
                     default:
                         return;
                 }
-                changed(w, before);
+                changed(light, before);
             }
             catch (Exception ex) { onException?.Invoke("SOLNOTECWiz:handleMessage", ex); }
         }
 
-        private void createLight(JObject b, String e)
+        private void createLight(JObject state, String address)
         {
-            var x = (((JToken)b).Value<String>("mac") ?? String.Empty).ToLowerInvariant();
-            onConsole?.Invoke("SOLNOTECWiz:createLight mac=" + x + " " + e);
+            var mac = (((JToken)state).Value<String>("mac") ?? String.Empty).ToLowerInvariant();
+            onConsole?.Invoke("SOLNOTECWiz:createLight mac=" + mac + " " + address);
             // A light needs both a MAC and a sender address; MACs are lowercased so lookups ignore
             // case.
-            if (x == String.Empty || e == String.Empty) return;
-            Boolean z = false;
-            WizLight y;
+            if (mac == String.Empty || address == String.Empty) return;
+            Boolean isNew = false;
+            WizLight light;
             lock (sync)
             {
-                y = lights.FirstOrDefault(c => c.ID == x);
-                if (y == null)
+                light = lights.FirstOrDefault(l => l.ID == mac);
+                if (light == null)
                 {
-                    y = new WizLight(this, x, e)
+                    light = new WizLight(this, mac, address)
                     {
                         onConsole = onConsole,
                         onException = onException,
                     };
-                    lights.Add(y);
-                    z = true;
+                    lights.Add(light);
+                    isNew = true;
                 }
-                else y.Address = e;
+                else light.Address = address;
             }
-            var w = y.ToString();
-            y.silentPolls = 0;
-            y.isAvailable = true;
-            y.readPilot(b);
+            var before = light.ToString();
+            light.silentPolls = 0;
+            light.isAvailable = true;
+            light.readPilot(state);
             // New lights start identification at once; known ones only report a change.
-            if (z) identify(y);
-            else changed(y, w);
+            if (isNew) identify(light);
+            else changed(light, before);
         }
 
-        private void changed(WizLight b, String e)
+        private void changed(WizLight light, String before)
         {
-            onConsole?.Invoke("SOLNOTECWiz:changed ready:" + b.ID + "=" + b.isReady);
+            onConsole?.Invoke("SOLNOTECWiz:changed ready:" + light.ID + "=" + light.isReady);
             // Nothing is reported before Link finishes its first batch, or for lights that are not
             // ready or not lights.
-            if (!linked || !b.isReady || !b.isLight) return;
-            if (!b.reported) addLight(b);
-            else if (b.ToString() != e) updateLight(b);
+            if (!linked || !light.isReady || !light.isLight) return;
+            if (!light.reported) addLight(light);
+            else if (light.ToString() != before) updateLight(light);
         }
 
         /// <summary>
         /// Socket callbacks only queue the message; parsing runs on the single messages thread in
         /// order.
         /// </summary>
-        private void onReceived(IPEndPoint b, String e)
+        private void onReceived(IPEndPoint from, String text)
         {
-            messages?.TryEnqueue(new WizMessage { From = b, Text = e });
+            messages?.TryEnqueue(new WizMessage { From = from, Text = text });
         }
 
-        private void onPushed(IPEndPoint b, String e)
+        private void onPushed(IPEndPoint from, String text)
         {
-            messages?.TryEnqueue(new WizMessage { From = b, Text = e, isPush = true });
+            messages?.TryEnqueue(new WizMessage { From = from, Text = text, isPush = true });
         }
     }
 }
