@@ -520,7 +520,7 @@ namespace SOLNOTEC.Devices
 
         private void createLight(JObject state, String address)
         {
-            var mac = (((JToken)state).Value<String>("mac") ?? String.Empty).ToLowerInvariant();
+            var mac = (state.Value<String>("mac") ?? String.Empty).ToLowerInvariant();
             onConsole?.Invoke("SOLNOTECWiz:createLight mac=" + mac + " " + address);
             // A light needs both a MAC and a sender address; MACs are lowercased so lookups ignore
             // case.

@@ -107,7 +107,7 @@ namespace SOLNOTEC.Devices
 
             // Default colour-temperature span, matching kelvinMin and kelvinMax; readModelConfig may
             // narrow or widen it from the device report.
-            cct = new SOLNOTECRange { min = 2700, max = 6500 };
+            cct = new SOLNOTECRange { min = kelvinMin, max = kelvinMax };
 
             isInitialized = true;
         }
@@ -162,9 +162,9 @@ namespace SOLNOTEC.Devices
             {
                 // The module name is expected as underscore-separated fields; only the second
                 // field decides the kind.
-                setModuleName((string)body.Value<string>(WizStrings.env__moduleName) ?? string.Empty);
+                setModuleName(body.Value<string>(WizStrings.env__moduleName) ?? string.Empty);
 
-                FirmwareVersion = (string)body.Value<string>(WizStrings.env__fwVersion) ?? string.Empty;
+                FirmwareVersion = body.Value<string>(WizStrings.env__fwVersion) ?? string.Empty;
 
                 var moduleShort = ModuleName.Split('_');
                 // With no underscore there is no second field, so the kind falls through to
@@ -527,7 +527,7 @@ namespace SOLNOTEC.Devices
 
             // Temperature is clamped to the device range, e.g. 9000 with the default range becomes
             // 6500.
-            T = (int)Math.Max(cct.min, Math.Min(cct.max, (double)T));
+            T = Math.Max(cct.min, Math.Min(cct.max, T));
 
             Mode = SOLNOTECLightMode.cct;
 
@@ -567,9 +567,9 @@ namespace SOLNOTEC.Devices
 
             JObject request3 = new JObject();
             request3.Add(WizStrings.env__lightIsOn, true);
-            request3.Add(WizStrings.env__red, (int)R);
-            request3.Add(WizStrings.env__green, (int)G);
-            request3.Add(WizStrings.env__blue, (int)B);
+            request3.Add(WizStrings.env__red, R);
+            request3.Add(WizStrings.env__green, G);
+            request3.Add(WizStrings.env__blue, B);
             // Temperature and white are zeroed so the device shows the RGB colour rather than a
             // white mode.
             request3.Add(WizStrings.env__temperature, 0);
