@@ -34,14 +34,14 @@ namespace SOLNOTEC.Devices
         public WizKind Kind { get { return nKind; } }
         private void setKind(WizKind value) { nKind = value; }
 
-        private int nminDimming = 10;
-        public int minDimming { get { return nminDimming; } }
-        private void setMinDimming(int value) { nminDimming = value; }
+        private int nMinDimming = 10;
+        public int minDimming { get { return nMinDimming; } }
+        private void setMinDimming(int value) { nMinDimming = value; }
 
         //
         // ---------------------------------------------------------------- State/Command Properties
         //
-        private bool isSend = false;
+        private bool sendPending = false;
 
         private int nScene = 0;
         public int Scene { get { return nScene; } }
@@ -247,10 +247,10 @@ namespace SOLNOTEC.Devices
                 // value.
                 foreach (var key in new String[] { WizStrings.env__customTemperature1, WizStrings.env__customTemperature2, WizStrings.env__customTemperatureExtra } )
                 {
-                    var method = body[key] as JArray;
-                    if (method != null)
+                    var range = body[key] as JArray;
+                    if (range != null)
                     {
-                        var list = method
+                        var list = range
                             .Select(token => token.Value<int?>())
                             .Where(value => value.HasValue && value.Value > 0)
                             .Select(value => value.Value)
@@ -264,11 +264,11 @@ namespace SOLNOTEC.Devices
                     }
                 }
 
-                var now = body.Value<int?>(WizStrings.env__dimmingMin);
+                var minimum = body.Value<int?>(WizStrings.env__dimmingMin);
                 // Only 1 to 100 is accepted; anything else keeps the default of 10.
-                if (now.HasValue && now.Value > 0 && now.Value <= 100)
+                if (minimum.HasValue && minimum.Value > 0 && minimum.Value <= 100)
                 {
-                    setMinDimming(now.Value);
+                    setMinDimming(minimum.Value);
                 }
 
                 modelConfigDone = true;
@@ -294,10 +294,10 @@ namespace SOLNOTEC.Devices
 
                 var onBit = body.Value<bool?>(WizStrings.env__lightIsOn);
 
-                // A pending colour or temperature change made while off is kept: while isSend is
+                // A pending colour or temperature change made while off is kept: while sendPending is
                 // set and the report says off, colour, temperature and scene from the device are
                 // ignored so they do not overwrite it.
-                var firstPost = isSend && !onBit.GetValueOrDefault();
+                var keepPending = sendPending && !onBit.GetValueOrDefault();
 
                 var colorR = body.Value<int?>(WizStrings.env__red);
                 var colorG = body.Value<int?>(WizStrings.env__green);
@@ -307,11 +307,11 @@ namespace SOLNOTEC.Devices
 
                 // A positive temperature takes precedence over RGB; only one of the two is applied
                 // per report.
-                if (!firstPost && colorT > 0)
+                if (!keepPending && colorT > 0)
                 {
                     T = colorT;
                 }
-                else if (!firstPost && colorR.HasValue && colorG.HasValue && colorB.HasValue)
+                else if (!keepPending && colorR.HasValue && colorG.HasValue && colorB.HasValue)
                 {
                     R = (short)colorR.Value;
                     G = (short)colorG.Value;
@@ -324,7 +324,7 @@ namespace SOLNOTEC.Devices
                     }
                 }
 
-                if (!firstPost)
+                if (!keepPending)
                 {
                     setScene(body.Value<int?>(WizStrings.env__sceneNumber) ?? 0);
                 }
@@ -356,7 +356,7 @@ namespace SOLNOTEC.Devices
             JObject request;
             // If a colour or temperature change is pending from while off, it is sent with the
             // turn-on instead of a bare on.
-            if (!isSend)
+            if (!sendPending)
             {
                 request = new JObject();
                 request.Add(WizStrings.env__lightIsOn, true);
@@ -413,7 +413,7 @@ namespace SOLNOTEC.Devices
             isOn = true;
 
             JObject request;
-            if (!isSend)
+            if (!sendPending)
             {
                 request = new JObject();
                 request.Add(WizStrings.env__lightIsOn, true);
@@ -507,7 +507,7 @@ namespace SOLNOTEC.Devices
             {
                 // While off nothing is sent; the change is remembered and goes out with the next
                 // setOn or setI.
-                isSend = true;
+                sendPending = true;
             }
         }
 
@@ -541,41 +541,41 @@ namespace SOLNOTEC.Devices
             }
             else
             {
-                isSend = true;
+                sendPending = true;
             }
         }
 
         private JObject dimValue()
         {
             // Building a full state request consumes the pending flag.
-            isSend = false;
+            sendPending = false;
             if (Mode == SOLNOTECLightMode.cct && isCCT)
             {
-                JObject request1 = new JObject();
-                request1.Add(WizStrings.env__lightIsOn, true);
-                request1.Add(WizStrings.env__temperatureRaw, T);
-                request1.Add(WizStrings.env__dimming, dimMinimum());
-                return request1;
+                JObject cctRequest = new JObject();
+                cctRequest.Add(WizStrings.env__lightIsOn, true);
+                cctRequest.Add(WizStrings.env__temperatureRaw, T);
+                cctRequest.Add(WizStrings.env__dimming, dimMinimum());
+                return cctRequest;
             }
             else if (!isColor)
             {
-                JObject request2 = new JObject();
-                request2.Add(WizStrings.env__lightIsOn, true);
-                request2.Add(WizStrings.env__dimming, dimMinimum());
-                return request2;
+                JObject dimRequest = new JObject();
+                dimRequest.Add(WizStrings.env__lightIsOn, true);
+                dimRequest.Add(WizStrings.env__dimming, dimMinimum());
+                return dimRequest;
             }
 
-            JObject request3 = new JObject();
-            request3.Add(WizStrings.env__lightIsOn, true);
-            request3.Add(WizStrings.env__red, R);
-            request3.Add(WizStrings.env__green, G);
-            request3.Add(WizStrings.env__blue, B);
+            JObject colorRequest = new JObject();
+            colorRequest.Add(WizStrings.env__lightIsOn, true);
+            colorRequest.Add(WizStrings.env__red, R);
+            colorRequest.Add(WizStrings.env__green, G);
+            colorRequest.Add(WizStrings.env__blue, B);
             // Temperature and white are zeroed so the device shows the RGB colour rather than a
             // white mode.
-            request3.Add(WizStrings.env__temperature, 0);
-            request3.Add(WizStrings.env__white, 0);
-            request3.Add(WizStrings.env__dimming, dimMinimum());
-            return request3;
+            colorRequest.Add(WizStrings.env__temperature, 0);
+            colorRequest.Add(WizStrings.env__white, 0);
+            colorRequest.Add(WizStrings.env__dimming, dimMinimum());
+            return colorRequest;
         }
         //
         // ---------------------------------------------------------------- Helpers
