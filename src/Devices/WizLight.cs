@@ -245,7 +245,7 @@ namespace SOLNOTEC.Devices
                 // The first key holding at least one positive value wins; zeros, nulls and
                 // non-numbers are dropped, and the range spans the smallest to largest remaining
                 // value.
-                foreach (var key in new String[] { WizStrings.env__customTemperature1, WizStrings.env__customTemperature2, WizStrings.env__customTemperatureExtra } )
+                foreach (var key in new String[] { WizStrings.env__cctRange, WizStrings.env__whiteRange, WizStrings.env__extRange } )
                 {
                     var range = body[key] as JArray;
                     if (range != null)
@@ -303,7 +303,7 @@ namespace SOLNOTEC.Devices
                 var colorG = body.Value<int?>(WizStrings.env__green);
                 var colorB = body.Value<int?>(WizStrings.env__blue);
 
-                var colorT = body.Value<int?>(WizStrings.env__temperatureRaw) ?? 0;
+                var colorT = body.Value<int?>(WizStrings.env__temperature) ?? 0;
 
                 // A positive temperature takes precedence over RGB; only one of the two is applied
                 // per report.
@@ -553,7 +553,7 @@ namespace SOLNOTEC.Devices
             {
                 JObject cctRequest = new JObject();
                 cctRequest.Add(WizStrings.env__lightIsOn, true);
-                cctRequest.Add(WizStrings.env__temperatureRaw, T);
+                cctRequest.Add(WizStrings.env__temperature, T);
                 cctRequest.Add(WizStrings.env__dimming, dimMinimum());
                 return cctRequest;
             }
@@ -570,10 +570,10 @@ namespace SOLNOTEC.Devices
             colorRequest.Add(WizStrings.env__red, R);
             colorRequest.Add(WizStrings.env__green, G);
             colorRequest.Add(WizStrings.env__blue, B);
-            // Temperature and white are zeroed so the device shows the RGB colour rather than a
+            // Cool and warm white are zeroed so the device shows the RGB colour rather than a
             // white mode.
-            colorRequest.Add(WizStrings.env__temperature, 0);
-            colorRequest.Add(WizStrings.env__white, 0);
+            colorRequest.Add(WizStrings.env__coolWhite, 0);
+            colorRequest.Add(WizStrings.env__warmWhite, 0);
             colorRequest.Add(WizStrings.env__dimming, dimMinimum());
             return colorRequest;
         }

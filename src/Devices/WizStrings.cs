@@ -13,9 +13,9 @@ namespace SOLNOTEC.Devices
         public const string env__fwVersion = "fwVersion";
 
         // getModelConfig
-        public const string env__customTemperature1 = "cctRange";
-        public const string env__customTemperature2 = "whiteRange";
-        public const string env__customTemperatureExtra = "extRange";
+        public const string env__cctRange = "cctRange";
+        public const string env__whiteRange = "whiteRange";
+        public const string env__extRange = "extRange";
         public const string env__dimmingMin = "minDimming";
 
         // getPilot, syncPilot and setPilot
@@ -24,9 +24,9 @@ namespace SOLNOTEC.Devices
         public const string env__red = "r";
         public const string env__green = "g";
         public const string env__blue = "b";
-        public const string env__temperature = "c";
-        public const string env__white = "w";
-        public const string env__temperatureRaw = "temp";
+        public const string env__coolWhite = "c";
+        public const string env__warmWhite = "w";
+        public const string env__temperature = "temp";
         public const string env__sceneNumber = "sceneId";
 
         public const string moduleShort__rgbw = "RGB";
