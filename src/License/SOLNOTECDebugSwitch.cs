@@ -41,8 +41,8 @@ namespace SOLNOTEC.License
 
         private bool startToggle = false;
 
-        SOLNOTECFileFlag fTrigFlag;
-        SOLNOTECFileFlag fPublicFlag;
+        SOLNOTECFileFlag fDriverFlag;
+        SOLNOTECFileFlag fAllDriversFlag;
 
         public SOLNOTECDebugSwitch(Assembly assembly, string module, bool atStart)
         {
@@ -65,13 +65,13 @@ namespace SOLNOTEC.License
         public void Dispose()
         {
             onConsole?.Invoke("SOLNOTECDebugSwitch.Dispose");
-            if (fTrigFlag != null)
+            if (fDriverFlag != null)
             {
-                fTrigFlag.Dispose();
+                fDriverFlag.Dispose();
             }
-            if (fPublicFlag != null)
+            if (fAllDriversFlag != null)
             {
-                fPublicFlag.Dispose();
+                fAllDriversFlag.Dispose();
             }
             // The logger is stopped regardless of whether it was ever started.
             if (Logger != null)
@@ -106,10 +106,10 @@ namespace SOLNOTEC.License
 
             // Two flag files switch debug on: one named for this assembly and one shared by all
             // drivers.
-            fTrigFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cUserDir, assemblyName);
-            fPublicFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cUserDir, SOLNOTECLicensePaths.cAllDrivers);
+            fDriverFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cUserDir, assemblyName);
+            fAllDriversFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cUserDir, SOLNOTECLicensePaths.cAllDrivers);
 
-            foreach (var fFile in new SOLNOTECFileFlag[] { fTrigFlag, fPublicFlag })
+            foreach (var fFile in new SOLNOTECFileFlag[] { fDriverFlag, fAllDriversFlag })
             {
                 fFile.onException = triggerException;
                 fFile.onChanged = triggerChanged;
@@ -131,7 +131,7 @@ namespace SOLNOTEC.License
             onConsole?.Invoke("SOLNOTECDebugSwitch.triggerChanged");
             // Debug stays on while the start option or either flag is set; it turns off only when
             // all are clear.
-            var isFlagSet = startToggle || (fTrigFlag?.isSet ?? false) || (fPublicFlag?.isSet ?? false);
+            var isFlagSet = startToggle || (fDriverFlag?.isSet ?? false) || (fAllDriversFlag?.isSet ?? false);
 
             // Repeated file events with no net change are ignored, so the console line and
             // callback fire once per transition.
@@ -177,7 +177,7 @@ namespace SOLNOTEC.License
         // ---------------------------------------------------------------- Debug Messages
         //
 
-        private void triggerChanged(bool eType)
+        private void triggerChanged(bool isSet)
         {
             triggerChanged();
         }

@@ -74,7 +74,7 @@ namespace SOLNOTEC.License
             try
             {
                 var respString = string.Empty;
-                var success = CrestronConsole.SendControlSystemCommand(SOLNOTECLicensePaths.cExplicitVersion, ref respString);
+                var success = CrestronConsole.SendControlSystemCommand(SOLNOTECLicensePaths.cVersionCommand, ref respString);
                 //
                 // Try the known patterns in order; stop on the first match.
                 //
@@ -93,7 +93,7 @@ namespace SOLNOTEC.License
             }
             catch (Exception e)
             {
-                onException?.Invoke(SOLNOTECLicensePaths.cExplicitVersion, e);
+                onException?.Invoke(SOLNOTECLicensePaths.cVersionCommand, e);
             }
         }
 
@@ -101,11 +101,11 @@ namespace SOLNOTEC.License
         {
             onConsole?.Invoke("SOLNOTECHomeVersion.regExpMatch");
             var thisMatch = Match.Empty;
-            foreach (var thisPattern in new string[] { SOLNOTECLicensePaths.cVersionRegExp, SOLNOTECLicensePaths.cVersionAlt })
+            foreach (var prefix in new string[] { SOLNOTECLicensePaths.cVersionPrefix, SOLNOTECLicensePaths.cVersionAltPrefix })
             {
                 // The prefix is escaped so it matches literally; at least major.minor is required,
                 // extra dotted parts are allowed.
-                thisMatch = Regex.Match(respString ?? string.Empty, Regex.Escape(thisPattern) + @"((\d+)[.](\d+)(?:[.]\d+)*)");
+                thisMatch = Regex.Match(respString ?? string.Empty, Regex.Escape(prefix) + @"((\d+)[.](\d+)(?:[.]\d+)*)");
                 if (thisMatch.Success)
                 {
                     break;

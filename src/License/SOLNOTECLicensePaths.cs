@@ -31,8 +31,8 @@ namespace SOLNOTEC.License
 
         // The console command that reports the control system's version, and the two prefixes
         // the version may follow in its answer.
-        public const string cExplicitVersion = "version";
-        public const string cVersionRegExp = "Version ";
-        public const string cVersionAlt = "[v";
+        public const string cVersionCommand = "version";
+        public const string cVersionPrefix = "Version ";
+        public const string cVersionAltPrefix = "[v";
     }
 }
