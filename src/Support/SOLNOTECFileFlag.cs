@@ -55,10 +55,10 @@ namespace SOLNOTEC.Support
                 if (timer == null) return;
                 try
                 {
-                    var x = isSet;
-                    if (x == lastSet) return;
-                    lastSet = x;
-                    onChanged?.Invoke(x);
+                    var now = isSet;
+                    if (now == lastSet) return;
+                    lastSet = now;
+                    onChanged?.Invoke(now);
                 }
                 catch (Exception ex) { onException?.Invoke("SOLNOTECFileFlag:check " + name, ex); }
             }

@@ -45,32 +45,32 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke("SOLNOTECUdp:Start port " + localPort);
             if (IsRunning) return;
-            var x = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            var created = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             try
             {
-                x.ExclusiveAddressUse = exclusiveAddress;
-                x.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, reuseAddress);
-                x.EnableBroadcast = broadcast;
-                x.Bind(new IPEndPoint(IPAddress.Any, localPort));
+                created.ExclusiveAddressUse = exclusiveAddress;
+                created.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, reuseAddress);
+                created.EnableBroadcast = broadcast;
+                created.Bind(new IPEndPoint(IPAddress.Any, localPort));
             }
             catch (Exception ex)
             {
-                x.Dispose();
+                created.Dispose();
                 onException?.Invoke("SOLNOTECUdp:Start port " + localPort, ex);
                 return;
             }
-            socket = x;
+            socket = created;
             if (!receive) return;
-            new Thread(() => receiveLoop(x)) { IsBackground = true, Name = "SOLNOTECUdp:" + localPort }.Start();
+            new Thread(() => receiveLoop(created)) { IsBackground = true, Name = "SOLNOTECUdp:" + localPort }.Start();
         }
 
         public void Stop()
         {
             onConsole?.Invoke("SOLNOTECUdp:Stop port " + localPort);
-            var x = socket;
+            var old = socket;
             socket = null;
             // Closing the socket ends the blocked receive, and with it the receive thread.
-            x?.Dispose();
+            old?.Dispose();
         }
 
         public void Dispose()
@@ -80,31 +80,31 @@ namespace SOLNOTEC.Support
 
         public void Send(String text, IPEndPoint to)
         {
-            var x = socket;
-            if (x == null) return;
-            x.SendTo(Encoding.UTF8.GetBytes(text), to);
+            var current = socket;
+            if (current == null) return;
+            current.SendTo(Encoding.UTF8.GetBytes(text), to);
         }
 
-        private void receiveLoop(Socket x)
+        private void receiveLoop(Socket bound)
         {
             var buffer = new Byte[65536];
-            while (socket == x)
+            while (socket == bound)
             {
                 try
                 {
                     EndPoint from = new IPEndPoint(IPAddress.Any, 0);
-                    var n = x.ReceiveFrom(buffer, ref from);
-                    var y = (IPEndPoint)from;
-                    if (!remote.Equals(IPAddress.Broadcast) && !remote.Equals(IPAddress.Any) && !remote.Equals(y.Address)) continue;
+                    var n = bound.ReceiveFrom(buffer, ref from);
+                    var sender = (IPEndPoint)from;
+                    if (!remote.Equals(IPAddress.Broadcast) && !remote.Equals(IPAddress.Any) && !remote.Equals(sender.Address)) continue;
                     var text = Encoding.UTF8.GetString(buffer, 0, n);
-                    if (traceRx) onConsole?.Invoke("SOLNOTECUdp:receive from " + y + " <" + text + ">");
-                    onDataString?.Invoke(y, text);
+                    if (traceRx) onConsole?.Invoke("SOLNOTECUdp:receive from " + sender + " <" + text + ">");
+                    onDataString?.Invoke(sender, text);
                 }
                 catch (Exception ex)
                 {
                     // A closed socket ends the loop quietly; anything else is reported and the
                     // loop goes on.
-                    if (socket != x) return;
+                    if (socket != bound) return;
                     onException?.Invoke("SOLNOTECUdp:receive port " + localPort, ex);
                 }
             }
@@ -119,13 +119,13 @@ namespace SOLNOTEC.Support
             var result = new List<IPEndPoint>();
             try
             {
-                foreach (var v in localIPv4())
+                foreach (var local in localIPv4())
                 {
-                    var u = v.Address.GetAddressBytes();
-                    var t = v.IPv4Mask.GetAddressBytes();
-                    for (var i = 0; i < 4; i++) u[i] = (Byte)(u[i] | ~t[i]);
-                    var y = new IPEndPoint(new IPAddress(u), port);
-                    if (!result.Contains(y)) result.Add(y);
+                    var bytes = local.Address.GetAddressBytes();
+                    var mask = local.IPv4Mask.GetAddressBytes();
+                    for (var i = 0; i < 4; i++) bytes[i] = (Byte)(bytes[i] | ~mask[i]);
+                    var target = new IPEndPoint(new IPAddress(bytes), port);
+                    if (!result.Contains(target)) result.Add(target);
                 }
             }
             catch (Exception ex) { onException?.Invoke("SOLNOTECUdp:broadcastTargets", ex); }
@@ -137,12 +137,12 @@ namespace SOLNOTEC.Support
         /// </summary>
         public static IEnumerable<UnicastIPAddressInformation> localIPv4()
         {
-            foreach (var x in NetworkInterface.GetAllNetworkInterfaces())
+            foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
             {
-                if (x.OperationalStatus != OperationalStatus.Up || x.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-                foreach (var v in x.GetIPProperties().UnicastAddresses)
+                if (nic.OperationalStatus != OperationalStatus.Up || nic.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+                foreach (var address in nic.GetIPProperties().UnicastAddresses)
                 {
-                    if (v.Address.AddressFamily == AddressFamily.InterNetwork && v.IPv4Mask != null) yield return v;
+                    if (address.Address.AddressFamily == AddressFamily.InterNetwork && address.IPv4Mask != null) yield return address;
                 }
             }
         }

@@ -57,16 +57,16 @@ namespace Stubs
             var address = IPAddress.Parse(Address);
             unicast = bind(new IPEndPoint(address, lanPort));
             broadcast = bind(new IPEndPoint(broadcastOf(address), lanPort));
-            foreach (var x in new[] { unicast, broadcast }) new Thread(() => receive(x)) { IsBackground = true }.Start();
+            foreach (var socket in new[] { unicast, broadcast }) new Thread(() => receive(socket)) { IsBackground = true }.Start();
             onLog?.Invoke("WiZ stand-in " + Mac + " (" + ModuleName + ") at " + Address + ":" + lanPort);
         }
 
         // Stops answering, as a light that is switched off at the mains.
         public void Dispose()
         {
-            var x = new[] { unicast, broadcast };
+            var sockets = new[] { unicast, broadcast };
             unicast = broadcast = null;
-            foreach (var y in x) y?.Dispose();
+            foreach (var socket in sockets) socket?.Dispose();
         }
 
         // Applies "field value ..." pairs, as a wall switch or the app would, and pushes the change.
@@ -81,37 +81,37 @@ namespace Stubs
 
         private static Socket bind(IPEndPoint at)
         {
-            var x = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            x.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            x.EnableBroadcast = true;
-            x.Bind(at);
-            return x;
+            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            socket.EnableBroadcast = true;
+            socket.Bind(at);
+            return socket;
         }
 
         private static IPAddress broadcastOf(IPAddress address)
         {
-            foreach (var x in NetworkInterface.GetAllNetworkInterfaces())
+            foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
             {
-                foreach (var v in x.GetIPProperties().UnicastAddresses)
+                foreach (var local in nic.GetIPProperties().UnicastAddresses)
                 {
-                    if (!v.Address.Equals(address) || v.IPv4Mask == null) continue;
-                    var u = address.GetAddressBytes();
-                    var t = v.IPv4Mask.GetAddressBytes();
-                    for (var i = 0; i < 4; i++) u[i] = (byte)(u[i] | ~t[i]);
-                    return new IPAddress(u);
+                    if (!local.Address.Equals(address) || local.IPv4Mask == null) continue;
+                    var bytes = address.GetAddressBytes();
+                    var mask = local.IPv4Mask.GetAddressBytes();
+                    for (var i = 0; i < 4; i++) bytes[i] = (byte)(bytes[i] | ~mask[i]);
+                    return new IPAddress(bytes);
                 }
             }
             throw new ArgumentException(address + " is not an address of this host; run inside stubs/lan");
         }
 
-        private void receive(Socket x)
+        private void receive(Socket socket)
         {
             var buffer = new byte[65536];
             while (true)
             {
                 EndPoint from = new IPEndPoint(IPAddress.Any, 0);
                 int n;
-                try { n = x.ReceiveFrom(buffer, ref from); }
+                try { n = socket.ReceiveFrom(buffer, ref from); }
                 catch (Exception) { return; }
                 var text = Encoding.UTF8.GetString(buffer, 0, n);
                 lock (sync) received.Add(text);
@@ -171,10 +171,10 @@ namespace Stubs
             JObject state;
             lock (sync)
             {
-                if (change["temp"] != null) foreach (var x in new[] { "r", "g", "b", "c", "w" }) pilot.Remove(x);
+                if (change["temp"] != null) foreach (var field in new[] { "r", "g", "b", "c", "w" }) pilot.Remove(field);
                 if (change["r"] != null || change["g"] != null || change["b"] != null) pilot.Remove("temp");
                 if (change["temp"] != null || change["r"] != null) pilot["sceneId"] = 0;
-                foreach (var x in change.Properties()) pilot[x.Name] = x.Value;
+                foreach (var property in change.Properties()) pilot[property.Name] = property.Value;
                 to = phoneIp;
                 state = (JObject)pilot.DeepClone();
             }
@@ -209,8 +209,8 @@ namespace Stubs
                 if (args[i] == "--no-system-config") light.rejectsSystemConfig = true;
                 else if (args[i] == "--cct" && i + 1 < args.Length)
                 {
-                    var x = args[++i].Split(',').Select(int.Parse).ToArray();
-                    light.cctRange = new[] { x[0], x[0], x[1], x[1] };
+                    var range = args[++i].Split(',').Select(int.Parse).ToArray();
+                    light.cctRange = new[] { range[0], range[0], range[1], range[1] };
                 }
             }
             light.Start();
