@@ -62,10 +62,10 @@ namespace Example
             wiz.Dispose();
         }
 
-        private static void run(string[] w)
+        private static void run(string[] words)
         {
             var user = SOLNOTECLicensePaths.cUserDir;
-            switch (w[0])
+            switch (words[0])
             {
                 case "list":
                     var lights = wiz.Lights;
@@ -79,44 +79,44 @@ namespace Example
                 case "rgb":
                 case "hsv":
                 case "temp":
-                    control(w);
+                    control(words);
                     break;
                 case "refresh":
                     wiz.Refresh();
                     break;
                 case "raw":
-                    wiz.Command(w[1], string.Join(" ", w.Skip(2)));
+                    wiz.Command(words[1], string.Join(" ", words.Skip(2)));
                     break;
                 case "link":
-                    wiz.Link(w.Length > 1 ? w.Skip(1) : addresses);
+                    wiz.Link(words.Length > 1 ? words.Skip(1) : addresses);
                     break;
                 case "version":
                     var version = SOLNOTECHomeVersion.version();
                     Console.WriteLine("control system version: " + (version == string.Empty ? "unknown" : version));
                     break;
                 case "atleast":
-                    Console.WriteLine("at least " + w[1] + "." + w[2] + ": " + SOLNOTECHomeVersion.atLeast(int.Parse(w[1]), int.Parse(w[2])));
+                    Console.WriteLine("at least " + words[1] + "." + words[2] + ": " + SOLNOTECHomeVersion.atLeast(int.Parse(words[1]), int.Parse(words[2])));
                     break;
                 case "entry":
-                    var name = SOLNOTECLicenseFiles.entryName(w[2], w[1], w.ElementAtOrDefault(3) ?? "", w.ElementAtOrDefault(4) ?? "", w.ElementAtOrDefault(5) ?? "");
+                    var name = SOLNOTECLicenseFiles.entryName(words[2], words[1], words.ElementAtOrDefault(3) ?? "", words.ElementAtOrDefault(4) ?? "", words.ElementAtOrDefault(5) ?? "");
                     SOLNOTECLicenseFiles.writeFlag(user, name);
                     Console.WriteLine("wrote " + name);
                     break;
                 case "entries":
-                    foreach (var e in SOLNOTECLicenseFiles.list(user))
+                    foreach (var entry in SOLNOTECLicenseFiles.list(user))
                     {
-                        Console.WriteLine((e.isEntry ? "entry" : "not an entry") + ": sku=" + e.sku + " key=" + e.key + " id=" + e.id +
-                            " version=" + e.version + " bundle=" + e.bundle + (SOLNOTECLicenseFiles.isFree(e) ? " (free)" : ""));
+                        Console.WriteLine((entry.isEntry ? "entry" : "not an entry") + ": sku=" + entry.sku + " key=" + entry.key + " id=" + entry.id +
+                            " version=" + entry.version + " bundle=" + entry.bundle + (SOLNOTECLicenseFiles.isFree(entry) ? " (free)" : ""));
                     }
                     break;
                 case "set":
-                    SOLNOTECLicenseFiles.writeFlag(user, w[1]);
+                    SOLNOTECLicenseFiles.writeFlag(user, words[1]);
                     break;
                 case "unset":
-                    SOLNOTECLicenseFiles.delete(user, w[1]);
+                    SOLNOTECLicenseFiles.delete(user, words[1]);
                     break;
                 case "flag":
-                    Console.WriteLine("flag " + w[1] + ": " + SOLNOTECLicenseFiles.flagExists(user, w[1]));
+                    Console.WriteLine("flag " + words[1] + ": " + SOLNOTECLicenseFiles.flagExists(user, words[1]));
                     break;
                 case "clear":
                     SOLNOTECLicenseFiles.clearFolder(user);
@@ -131,51 +131,51 @@ namespace Example
                         (required.HasValue ? required.Value.ToString() : "not declared"));
                     break;
                 case "mode":
-                    if (w.Length > 1) modes.setMode(w[1]);
+                    if (words.Length > 1) modes.setMode(words[1]);
                     Console.WriteLine("mode: " + (modes.Current == string.Empty ? "(none)" : modes.Current));
                     break;
                 case "help":
                     Console.WriteLine(cHelp);
                     break;
                 default:
-                    Console.WriteLine("unknown command: " + w[0] + " (help lists the commands)");
+                    Console.WriteLine("unknown command: " + words[0] + " (help lists the commands)");
                     break;
             }
         }
 
-        private static void control(string[] w)
+        private static void control(string[] words)
         {
             var lights = wiz.Lights;
-            var n = int.Parse(w[1]);
-            if (n < 1 || n > lights.Count)
+            var number = int.Parse(words[1]);
+            if (number < 1 || number > lights.Count)
             {
-                Console.WriteLine("no light " + n + " (list shows them)");
+                Console.WriteLine("no light " + number + " (list shows them)");
                 return;
             }
-            var light = lights[n - 1];
-            switch (w[0])
+            var light = lights[number - 1];
+            switch (words[0])
             {
                 case "on": light.setOn(); break;
                 case "off": light.setOff(); break;
                 case "toggle": light.setToggle(); break;
                 case "level":
-                    light.I = double.Parse(w[2]) / 100.0;
+                    light.I = double.Parse(words[2]) / 100.0;
                     light.setI();
                     break;
                 case "rgb":
-                    light.R = short.Parse(w[2]);
-                    light.G = short.Parse(w[3]);
-                    light.B = short.Parse(w[4]);
+                    light.R = short.Parse(words[2]);
+                    light.G = short.Parse(words[3]);
+                    light.B = short.Parse(words[4]);
                     light.setRGB();
                     break;
                 case "hsv":
-                    light.H = double.Parse(w[2]);
-                    light.S = double.Parse(w[3]) / 100.0;
-                    light.I = double.Parse(w[4]) / 100.0;
+                    light.H = double.Parse(words[2]);
+                    light.S = double.Parse(words[3]) / 100.0;
+                    light.I = double.Parse(words[4]) / 100.0;
                     light.setHSV();
                     break;
                 case "temp":
-                    light.T = int.Parse(w[2]);
+                    light.T = int.Parse(words[2]);
                     light.setT();
                     break;
             }
